@@ -53,11 +53,16 @@ namespace WujiShell
 
         public static bool NotifyExistingInstance()
         {
+            return Ask(2000);
+        }
+
+        private static bool Ask(int timeoutMs)
+        {
             try
             {
                 using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
                 {
-                    pipe.Connect(2000);
+                    pipe.Connect(timeoutMs);
                     return pipe.ReadByte() == Activated;
                 }
             }
@@ -71,16 +76,7 @@ namespace WujiShell
         {
             stopped = true;
             // Wakes the listener from WaitForConnection so that it sees the stop.
-            try
-            {
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
-                {
-                    pipe.Connect(100);
-                }
-            }
-            catch (Exception)
-            {
-            }
+            Ask(100);
         }
     }
 }
