@@ -57,19 +57,17 @@ internal static class Program
                     return 1;
                 }
 
-                bool needPrepare = !IsPayloadReady(appExe, marker, webView2Installer, payloadIdentity);
-
-                if (needPrepare)
+                if (!IsPayloadReady(appExe, marker, webView2Installer, payloadIdentity))
                 {
-                    using (var f = new Form())
+                    using (var splash = new Form())
                     {
-                        f.Text = AppFolderName;
-                        f.StartPosition = FormStartPosition.CenterScreen;
-                        f.FormBorderStyle = FormBorderStyle.None;
-                        f.MaximizeBox = false; f.MinimizeBox = false;
-                        f.ClientSize = new Size(520, 220);
-                        f.BackColor = Color.FromArgb(18, 16, 12);
-                        f.TopMost = true;
+                        splash.Text = AppFolderName;
+                        splash.StartPosition = FormStartPosition.CenterScreen;
+                        splash.FormBorderStyle = FormBorderStyle.None;
+                        splash.MaximizeBox = false; splash.MinimizeBox = false;
+                        splash.ClientSize = new Size(520, 220);
+                        splash.BackColor = Color.FromArgb(18, 16, 12);
+                        splash.TopMost = true;
                         var label = new Label
                         {
                             Dock = DockStyle.Fill,
@@ -79,13 +77,13 @@ internal static class Program
                             BackColor = Color.FromArgb(18, 16, 12),
                             Text = "无极号码魔方处理器\n首次打开，正在准备程序文件\n只需这一次\n官方网站：numbercube.example"
                         };
-                        f.Controls.Add(label);
-                        f.Show();
+                        splash.Controls.Add(label);
+                        splash.Show();
                         // Lets the splash paint before the blocking extraction, which pumps no
                         // messages.
                         Application.DoEvents();
                         PreparePayload(self, offset, targetRoot, marker, payloadIdentity);
-                        f.Close();
+                        splash.Close();
                     }
                 }
 
